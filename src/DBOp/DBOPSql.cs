@@ -307,8 +307,7 @@ namespace DBOp
                     strErr += ex.Message;
                     n0 = -1;
                 }
-                // The SELECT branch returns without calling ColsedDB, so the connection stays
-                // open.
+                ColsedDB();
                 return n0;
             }
             else
