@@ -201,8 +201,6 @@ namespace DBOp
         //增加存储过程参数
         public void AddInProcParam(string strParamName,DBOPDbType dbType,object obValues)
         {
-            // Parameters are never cleared in this helper, so each call adds to those left from
-            // earlier procedure calls.
             myComm.Parameters.Add(strParamName, ConvertCommDbType(dbType)).Value = obValues;
         }
         //执行，将执行结果返回到表中
@@ -214,6 +212,7 @@ namespace DBOp
             // Fill runs the command prepared by SetProcName or SetProcText, which already opened
             // the connection.
             myData.Fill(myDataTable); 
+            myComm.Parameters.Clear();
             ColsedDB();
             return myDataTable ;
         }
@@ -235,7 +234,7 @@ namespace DBOp
             {
                 ColsedDB();
             }
-
+            myComm.Parameters.Clear();
             return bFlag;
         }
         /// <summary>

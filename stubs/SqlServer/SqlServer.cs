@@ -192,6 +192,11 @@ namespace SqlServerStandIn
             {
                 string strParam = Encoding.Unicode.GetString(bData, nPos + 1, bData[nPos] * 2);
                 nPos += 2 + bData[nPos] * 2;
+                if (strParam != "" && myParams.Exists(p => p.ParameterName == strParam))
+                {
+                    Error("Parameter '" + strParam + "' was supplied multiple times.", true);
+                    return;
+                }
                 myParams.Add(new SqliteParameter(strParam, ReadValue(bData, ref nPos)));
             }
             string strBody;

@@ -16,6 +16,14 @@ namespace DBOp.Tests
         }
 
         [Fact]
+        public void OtherTypeGivesOleDbHelper()
+        {
+            IDBOP myDb = MyDBOP.GetObject("Provider=SQLOLEDB;" + strConnText, "OLEDB");
+            Assert.IsType<DBOPOleDb>(myDb);
+            Assert.Equal("Provider=SQLOLEDB;" + strConnText, myDb.strConn);
+        }
+
+        [Fact]
         public void OwnValuesAreUsedWhenSet()
         {
             MyDBOP.strType = "SQL";
