@@ -70,6 +70,7 @@ namespace DBOp
             }
             try
             {
+                myComm.CommandType = CommandType.Text;
                 myComm.CommandText = strSql;
                 myComm.ExecuteNonQuery();
             }
@@ -179,8 +180,14 @@ namespace DBOp
             DataTable myDataSet = new DataTable();
             OpenDB(); 
             OleDbDataAdapter myData = new OleDbDataAdapter(strCommText, myConn);
-            myData.Fill(myDataSet);
-            ColsedDB();
+            try
+            {
+                myData.Fill(myDataSet);
+            }
+            finally
+            {
+                ColsedDB();
+            }
             return myDataSet;
         }
         //设置存储过程名字,没有执行
@@ -188,6 +195,7 @@ namespace DBOp
         {
             OpenDB();
             myComm.Connection = myConn;
+            myComm.CommandType = CommandType.Text;
             myComm.CommandText = strSql;
         }
         //存储过程
@@ -211,9 +219,15 @@ namespace DBOp
             OleDbDataAdapter myData = new OleDbDataAdapter(myComm);
             // Fill runs the command prepared by SetProcName or SetProcText, which already opened
             // the connection.
-            myData.Fill(myDataTable); 
-            myComm.Parameters.Clear();
-            ColsedDB();
+            try
+            {
+                myData.Fill(myDataTable);
+            }
+            finally
+            {
+                myComm.Parameters.Clear();
+                ColsedDB();
+            }
             return myDataTable ;
         }
         //执行，不返回数据
@@ -249,6 +263,7 @@ namespace DBOp
             try
             {
                 myComm.Connection = myConn;
+                myComm.CommandType = CommandType.Text;
                 myComm.CommandText = strSql;
                 myComm.ExecuteNonQuery();
                 bFlag = true;
@@ -299,12 +314,18 @@ namespace DBOp
             DataTable myDataSet = new DataTable();
             OpenDB();
             OleDbDataAdapter myData = new OleDbDataAdapter(strCommText, myConn);
-            myData.Fill(myDataSet);
-            ColsedDB();
-            if (myDataSet != null)
+            try
             {
-                // Reads the first cell of the first row; an empty result throws, and a non-integer
-                // value makes int.Parse throw.
+                myData.Fill(myDataSet);
+            }
+            finally
+            {
+                ColsedDB();
+            }
+            if (myDataSet.Rows.Count > 0 && myDataSet.Rows[0][0] != DBNull.Value)
+            {
+                // Reads the first cell of the first row; no row or a null value gives 0, and a
+                // non-integer value makes int.Parse throw.
                 nValues = int.Parse(myDataSet.Rows[0][0].ToString());
             }
             return nValues;
@@ -314,9 +335,9 @@ namespace DBOp
         {
             OpenDB();
             int n0 = 0;
-            // Any statement whose text contains SELECT, such as an INSERT ... SELECT, is filled
-            // and counted as rows rather than executed.
-            if (strSql.ToUpper().Contains("SELECT"))
+            // Only a statement that begins with SELECT is filled and counted as rows; any other,
+            // such as an INSERT ... SELECT, is executed.
+            if (strSql.Trim().ToUpper().StartsWith("SELECT"))
             {
                 DataSet myDataSet = new DataSet();
                 try
@@ -337,6 +358,7 @@ namespace DBOp
                 try
                 {
                     myComm.Connection = myConn;
+                    myComm.CommandType = CommandType.Text;
                     myComm.CommandText = strSql;
                     n0 = myComm.ExecuteNonQuery();
                 }

@@ -62,6 +62,7 @@ namespace DBOp
             }
             try
             {
+                myComm.CommandType = CommandType.Text;
                 myComm.CommandText = strSql;
                 myComm.ExecuteNonQuery();
             }
@@ -165,8 +166,14 @@ namespace DBOp
             DataTable  myDataSet = new DataTable();
             OpenDB();
             SqlDataAdapter myData = new SqlDataAdapter(strCommText, myConn);
-            myData.Fill(myDataSet);
-            ColsedDB();
+            try
+            {
+                myData.Fill(myDataSet);
+            }
+            finally
+            {
+                ColsedDB();
+            }
             return myDataSet;
         }
 
@@ -175,6 +182,7 @@ namespace DBOp
         {
              OpenDB();
              myComm.Connection = myConn;
+             myComm.CommandType = CommandType.Text;
              myComm.CommandText = strSql;
         }
         //存储过程
@@ -196,11 +204,17 @@ namespace DBOp
         {
             DataTable myDataSet = new DataTable();
             SqlDataAdapter myData = new SqlDataAdapter(myComm);
-            myData.Fill(myDataSet );
-            // Parameters are cleared after each run so the next procedure starts with an empty
-            // list.
-            myComm.Parameters.Clear();
-            ColsedDB();  
+            try
+            {
+                myData.Fill(myDataSet );
+            }
+            finally
+            {
+                // Parameters are cleared after each run, failed or not, so the next procedure
+                // starts with an empty list.
+                myComm.Parameters.Clear();
+                ColsedDB();
+            }
             return myDataSet;   
         }
         //执行，不返回数据
@@ -262,6 +276,7 @@ namespace DBOp
             try
             {
                 myComm.Connection = myConn;
+                myComm.CommandType = CommandType.Text;
                 myComm.CommandText = strSql;
                 myComm.ExecuteNonQuery();
                 bFlag = true;
@@ -280,9 +295,15 @@ namespace DBOp
             DataTable myDataSet = new DataTable();
             OpenDB();
             SqlDataAdapter myData = new SqlDataAdapter(strCommText, myConn);
-            myData.Fill(myDataSet);
-            ColsedDB();
-            if (myDataSet != null)
+            try
+            {
+                myData.Fill(myDataSet);
+            }
+            finally
+            {
+                ColsedDB();
+            }
+            if (myDataSet.Rows.Count > 0 && myDataSet.Rows[0][0] != DBNull.Value)
             {
                 nValues = int.Parse(myDataSet.Rows[0][0].ToString());
             }
@@ -293,7 +314,7 @@ namespace DBOp
         {
             OpenDB();
             int n0 = 0;
-            if (strSql.ToUpper().Contains("SELECT"))
+            if (strSql.Trim().ToUpper().StartsWith("SELECT"))
             {
                 DataSet myDataSet = new DataSet();
                 try
@@ -315,6 +336,7 @@ namespace DBOp
                 try
                 {
                     myComm.Connection = myConn;
+                    myComm.CommandType = CommandType.Text;
                     myComm.CommandText = strSql;
                     // The result is the affected row count, or -1 for statements that do not
                     // report one.

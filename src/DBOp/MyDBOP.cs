@@ -96,8 +96,8 @@ namespace DBOp{
 			// Requires at least one ConnectionString node with a Type attribute; otherwise this
 			// throws.
 			strTypeValues = mySet[0].Attributes["Type"].Value;
-			// InnerXml keeps escaped markup, so entities such as &amp; stay encoded in the string.
-			strConnectionString = mySet[0].InnerXml;
+			// InnerText decodes entities such as &amp; to their characters.
+			strConnectionString = mySet[0].InnerText;
 		}
 		
 	}

@@ -27,8 +27,9 @@ namespace DBOp.Tests
             Assert.True(myDb.ExecuteSql("CREATE TABLE Ole2 (Id INT, Name NVARCHAR(20))"));
             Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Ole2 VALUES (1, 'a'), (2, 'b')"));
             Assert.Equal(1, myDb.GetExecuteRows("SELECT Id FROM Ole2 WHERE Id = 2"));
+            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Ole2 SELECT Id + 2, Name FROM Ole2"));
             Assert.Equal("b", myDb.ExecCommText("SELECT Name FROM Ole2 WHERE Id = 2").Rows[0]["Name"]);
-            Assert.Equal(2, myDb.GetZeroRowData("SELECT COUNT(*) FROM Ole2"));
+            Assert.Equal(4, myDb.GetZeroRowData("SELECT COUNT(*) FROM Ole2"));
             Assert.Equal("", myDb.strErrMessage);
         }
 
@@ -71,6 +72,8 @@ namespace DBOp.Tests
             Assert.Equal(new DateTime(2026, 12, 2), myRow["Made"]);
             Assert.Equal(new byte[] { 2 }, myRow["Data"]);
             Assert.Equal(5.0, myRow["Price"]);
+            // Plain text on the same helper after a procedure.
+            Assert.True(myDb.ExecuteSql("DELETE FROM Ole4"), myDb.strErrMessage);
         }
     }
 }

@@ -27,9 +27,10 @@ namespace DBOp.Tests
             Assert.True(myDb.ExecuteSql("CREATE TABLE Job2 (Id INT, Name NVARCHAR(20))"));
             Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Job2 VALUES (1, 'a'), (2, 'b')"));
             Assert.Equal(1, myDb.GetExecuteRows("SELECT Id FROM Job2 WHERE Id = 2"));
+            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Job2 SELECT Id + 2, Name FROM Job2"));
             DataTable myTable = myDb.ExecCommText("SELECT Id, Name FROM Job2 ORDER BY Id");
             Assert.Equal("b", myTable.Rows[1]["Name"]);
-            Assert.Equal(2, myDb.GetZeroRowData("SELECT COUNT(*) FROM Job2"));
+            Assert.Equal(4, myDb.GetZeroRowData("SELECT COUNT(*) FROM Job2"));
             Assert.Equal("", myDb.strErrMessage);
         }
 
@@ -71,6 +72,8 @@ namespace DBOp.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, myRow["b"]);
             Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 15), myRow["d"]);
             Assert.Equal(1.25, myRow["f"]);
+            // Plain text on the same helper after a procedure.
+            Assert.True(myDb.ExecuteSql("DELETE FROM Job4"), myDb.strErrMessage);
         }
 
         [Fact]
