@@ -334,7 +334,7 @@ namespace DBOp
         public int GetExecuteRows(string strSql)
         {
             OpenDB();
-            int n0 = 0;
+            int nRows = 0;
             // Only a statement that begins with SELECT is filled and counted as rows; any other,
             // such as an INSERT ... SELECT, is executed.
             if (strSql.Trim().ToUpper().StartsWith("SELECT"))
@@ -344,13 +344,13 @@ namespace DBOp
                 {
                     OleDbDataAdapter myData = new OleDbDataAdapter(strSql, myConn);
                     myData.Fill(myDataSet);
-                    n0 = myDataSet.Tables[0].Rows.Count;
+                    nRows = myDataSet.Tables[0].Rows.Count;
                 }
                 catch (Exception ex)
                 {
                     strErr += ex.Message;
                     // A return of -1 means failure; the reason is appended to strErrMessage.
-                    n0 = -1;
+                    nRows = -1;
                 }
             }
             else
@@ -360,7 +360,7 @@ namespace DBOp
                     myComm.Connection = myConn;
                     myComm.CommandType = CommandType.Text;
                     myComm.CommandText = strSql;
-                    n0 = myComm.ExecuteNonQuery();
+                    nRows = myComm.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
@@ -369,11 +369,11 @@ namespace DBOp
                     // text.
                     strErr = strErr.Replace("'", "＇");
                     strErr = strErr.Replace("\"", "＂");
-                    n0 = -1;
+                    nRows = -1;
                 }
             }
             ColsedDB();
-            return n0;
+            return nRows;
         }
     }
     

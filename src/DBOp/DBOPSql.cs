@@ -313,7 +313,7 @@ namespace DBOp
         public int GetExecuteRows(string strSql)
         {
             OpenDB();
-            int n0 = 0;
+            int nRows = 0;
             if (strSql.Trim().ToUpper().StartsWith("SELECT"))
             {
                 DataSet myDataSet = new DataSet();
@@ -321,15 +321,15 @@ namespace DBOp
                 {
                     SqlDataAdapter myData = new SqlDataAdapter(strSql, myConn);
                     myData.Fill(myDataSet);
-                    n0 = myDataSet.Tables[0].Rows.Count;
+                    nRows = myDataSet.Tables[0].Rows.Count;
                 }
                 catch (Exception ex)
                 {
                     strErr += ex.Message;
-                    n0 = -1;
+                    nRows = -1;
                 }
                 ColsedDB();
-                return n0;
+                return nRows;
             }
             else
             {
@@ -340,7 +340,7 @@ namespace DBOp
                     myComm.CommandText = strSql;
                     // The result is the affected row count, or -1 for statements that do not
                     // report one.
-                    n0 = myComm.ExecuteNonQuery();
+                    nRows = myComm.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
@@ -349,10 +349,10 @@ namespace DBOp
                     // text.
                     strErr = strErr.Replace("'", "＇");
                     strErr = strErr.Replace("\"", "＂");
-                    n0 = -1;
+                    nRows = -1;
                 }
                 ColsedDB();
-                return n0;
+                return nRows;
             }
         }
     }
