@@ -177,18 +177,18 @@ namespace DBOp
         /// <returns>返回正确数据集</returns>
         public DataTable ExecCommText(string strCommText)
         {
-            DataTable myDataSet = new DataTable();
+            DataTable myDataTable = new DataTable();
             OpenDB(); 
             OleDbDataAdapter myData = new OleDbDataAdapter(strCommText, myConn);
             try
             {
-                myData.Fill(myDataSet);
+                myData.Fill(myDataTable);
             }
             finally
             {
                 ColsedDB();
             }
-            return myDataSet;
+            return myDataTable;
         }
         //设置存储过程名字,没有执行
         public void SetProcText(string strSql)
@@ -311,22 +311,22 @@ namespace DBOp
         public int GetZeroRowData(string strCommText)
         {
             int nValues = 0;
-            DataTable myDataSet = new DataTable();
+            DataTable myDataTable = new DataTable();
             OpenDB();
             OleDbDataAdapter myData = new OleDbDataAdapter(strCommText, myConn);
             try
             {
-                myData.Fill(myDataSet);
+                myData.Fill(myDataTable);
             }
             finally
             {
                 ColsedDB();
             }
-            if (myDataSet.Rows.Count > 0 && myDataSet.Rows[0][0] != DBNull.Value)
+            if (myDataTable.Rows.Count > 0 && myDataTable.Rows[0][0] != DBNull.Value)
             {
                 // Reads the first cell of the first row; no row or a null value gives 0, and a
                 // non-integer value makes int.Parse throw.
-                nValues = int.Parse(myDataSet.Rows[0][0].ToString());
+                nValues = int.Parse(myDataTable.Rows[0][0].ToString());
             }
             return nValues;
         }

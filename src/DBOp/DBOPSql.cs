@@ -163,18 +163,18 @@ namespace DBOp
         /// <returns>返回正确数据集</returns>
         public DataTable ExecCommText(string strCommText)
         {
-            DataTable  myDataSet = new DataTable();
+            DataTable  myDataTable = new DataTable();
             OpenDB();
             SqlDataAdapter myData = new SqlDataAdapter(strCommText, myConn);
             try
             {
-                myData.Fill(myDataSet);
+                myData.Fill(myDataTable);
             }
             finally
             {
                 ColsedDB();
             }
-            return myDataSet;
+            return myDataTable;
         }
 
         //设置存储过程名字,没有执行
@@ -202,11 +202,11 @@ namespace DBOp
         //执行，将执行结果返回到表中
         public DataTable ExecProc()
         {
-            DataTable myDataSet = new DataTable();
+            DataTable myDataTable = new DataTable();
             SqlDataAdapter myData = new SqlDataAdapter(myComm);
             try
             {
-                myData.Fill(myDataSet );
+                myData.Fill(myDataTable );
             }
             finally
             {
@@ -215,7 +215,7 @@ namespace DBOp
                 myComm.Parameters.Clear();
                 ColsedDB();
             }
-            return myDataSet;   
+            return myDataTable;   
         }
         //执行，不返回数据
         public bool ExecProc(bool bBindTrain )
@@ -292,20 +292,20 @@ namespace DBOp
         public int GetZeroRowData(string strCommText)
         {
             int nValues = 0;
-            DataTable myDataSet = new DataTable();
+            DataTable myDataTable = new DataTable();
             OpenDB();
             SqlDataAdapter myData = new SqlDataAdapter(strCommText, myConn);
             try
             {
-                myData.Fill(myDataSet);
+                myData.Fill(myDataTable);
             }
             finally
             {
                 ColsedDB();
             }
-            if (myDataSet.Rows.Count > 0 && myDataSet.Rows[0][0] != DBNull.Value)
+            if (myDataTable.Rows.Count > 0 && myDataTable.Rows[0][0] != DBNull.Value)
             {
-                nValues = int.Parse(myDataSet.Rows[0][0].ToString());
+                nValues = int.Parse(myDataTable.Rows[0][0].ToString());
             }
             return nValues;
         }
