@@ -42,8 +42,6 @@ namespace DBOp{
         //返回要创建的对象
         public static IDBOP GetObject()
         {
-            DBOPSql mySql;
-            DBOPOleDb myOle;
             // Config.xml is read only when the type or the connection string is empty; the
             // built-in defaults are used otherwise.
             if (strTypeValues == "" || strConnectionString == "")
@@ -54,13 +52,11 @@ namespace DBOp{
             // sql, selects OLE DB.
             if (strType == "SQL")
             {
-                mySql = new DBOPSql(strConn);
-                return mySql;
+                return new DBOPSql(strConn);
             }
             else
             {
-                myOle = new DBOPOleDb(strConn);
-                return myOle;
+                return new DBOPOleDb(strConn);
             }
         }
         //可指定连接的类型的数据库
@@ -68,13 +64,11 @@ namespace DBOp{
         {
             if (Type == "SQL")
             {
-                DBOPSql mySql = new DBOPSql(Conn);
-                return mySql;
+                return new DBOPSql(Conn);
             }
             else
             {
-                DBOPOleDb myOle = new DBOPOleDb(Conn);
-                return myOle;
+                return new DBOPOleDb(Conn);
             }
         }
         //连接Access数据库
