@@ -2,7 +2,7 @@ using Xunit;
 
 namespace DBOp.Tests
 {
-    // Job 1: MyDBOP picks the helper; nothing connects here.
+    // MyDBOP picks the helper; nothing connects here.
     public class MyDBOPTests
     {
         private const string strConnText = "data source=127.0.0.1,1433;User ID=sa;pwd=sa;Initial Catalog=DBOp";

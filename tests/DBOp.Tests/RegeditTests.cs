@@ -2,7 +2,7 @@ using Xunit;
 
 namespace DBOp.Tests
 {
-    // Job 6: settings kept under HKEY_CURRENT_USER (Mono's own registry).
+    // Settings kept under HKEY_CURRENT_USER (Mono's own registry).
     public class RegeditTests
     {
         private const string strSubKey = @"Software\DBOp.Tests";

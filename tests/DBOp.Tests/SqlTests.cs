@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DBOp.Tests
 {
-    // Jobs 2 to 4 through DBOPSql, against the SQL Server stand-in.
+    // Statements, transactions and procedures through DBOPSql, against the SQL Server stand-in.
     [Collection("Server")]
     public class SqlTests
     {
@@ -24,13 +24,13 @@ namespace DBOp.Tests
         public void StatementsAndQueries()
         {
             IDBOP myDb = NewDb();
-            Assert.True(myDb.ExecuteSql("CREATE TABLE Job2 (Id INT, Name NVARCHAR(20))"));
-            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Job2 VALUES (1, 'a'), (2, 'b')"));
-            Assert.Equal(1, myDb.GetExecuteRows("SELECT Id FROM Job2 WHERE Id = 2"));
-            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Job2 SELECT Id + 2, Name FROM Job2"));
-            DataTable myTable = myDb.ExecCommText("SELECT Id, Name FROM Job2 ORDER BY Id");
+            Assert.True(myDb.ExecuteSql("CREATE TABLE Items (Id INT, Name NVARCHAR(20))"));
+            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Items VALUES (1, 'a'), (2, 'b')"));
+            Assert.Equal(1, myDb.GetExecuteRows("SELECT Id FROM Items WHERE Id = 2"));
+            Assert.Equal(2, myDb.GetExecuteRows("INSERT INTO Items SELECT Id + 2, Name FROM Items"));
+            DataTable myTable = myDb.ExecCommText("SELECT Id, Name FROM Items ORDER BY Id");
             Assert.Equal("b", myTable.Rows[1]["Name"]);
-            Assert.Equal(4, myDb.GetZeroRowData("SELECT COUNT(*) FROM Job2"));
+            Assert.Equal(4, myDb.GetZeroRowData("SELECT COUNT(*) FROM Items"));
             Assert.Equal("", myDb.strErrMessage);
         }
 
@@ -38,25 +38,25 @@ namespace DBOp.Tests
         public void TransactionIsCommitted()
         {
             IDBOP myDb = NewDb();
-            myDb.ExecuteSql("CREATE TABLE Job3 (Id INT)");
+            myDb.ExecuteSql("CREATE TABLE Committed (Id INT)");
             myDb.OpenTran();
-            Assert.True(myDb.BindTran("INSERT INTO Job3 VALUES (1)"));
-            myDb.SetProcText("INSERT INTO Job3 VALUES (@Id)");
+            Assert.True(myDb.BindTran("INSERT INTO Committed VALUES (1)"));
+            myDb.SetProcText("INSERT INTO Committed VALUES (@Id)");
             myDb.AddInProcParam("@Id", DBOPDbType.Integer, 2);
             Assert.True(myDb.ExecProc(true));
             Assert.True(myDb.SubmitTran());
-            Assert.Equal(2, NewDb().GetZeroRowData("SELECT COUNT(*) FROM Job3"));
+            Assert.Equal(2, NewDb().GetZeroRowData("SELECT COUNT(*) FROM Committed"));
         }
 
         [Fact]
         public void ProceduresWithEachType()
         {
             IDBOP myDb = NewDb();
-            myDb.ExecuteSql("CREATE TABLE Job4 (i INT, s NVARCHAR(50), b IMAGE, d DATETIME, f FLOAT)");
-            myDb.ExecuteSql("CREATE PROCEDURE Job4Add @i INT, @s NVARCHAR(50), @b IMAGE, @d DATETIME, @f FLOAT AS " +
-                "INSERT INTO Job4 VALUES (@i, @s, @b, @d, @f)");
-            myDb.ExecuteSql("CREATE PROCEDURE Job4Get @i INT AS SELECT i, s, b, d, f FROM Job4 WHERE i = @i");
-            myDb.SetProcName("Job4Add");
+            myDb.ExecuteSql("CREATE TABLE Kinds (i INT, s NVARCHAR(50), b IMAGE, d DATETIME, f FLOAT)");
+            myDb.ExecuteSql("CREATE PROCEDURE KindsAdd @i INT, @s NVARCHAR(50), @b IMAGE, @d DATETIME, @f FLOAT AS " +
+                "INSERT INTO Kinds VALUES (@i, @s, @b, @d, @f)");
+            myDb.ExecuteSql("CREATE PROCEDURE KindsGet @i INT AS SELECT i, s, b, d, f FROM Kinds WHERE i = @i");
+            myDb.SetProcName("KindsAdd");
             myDb.AddInProcParam("@i", DBOPDbType.Integer, 7);
             myDb.AddInProcParam("@s", DBOPDbType.String, "茶叶");
             myDb.AddInProcParam("@b", DBOPDbType.Binary, new byte[] { 1, 2, 3 });
@@ -64,7 +64,7 @@ namespace DBOp.Tests
             myDb.AddInProcParam("@f", DBOPDbType.Float, 1.25);
             Assert.True(myDb.ExecProc(false), myDb.strErrMessage);
 
-            myDb.SetProcName("Job4Get");
+            myDb.SetProcName("KindsGet");
             myDb.AddInProcParam("@i", DBOPDbType.Integer, 7);
             DataRow myRow = myDb.ExecProc().Rows[0];
             Assert.Equal(7L, myRow["i"]);
@@ -73,7 +73,7 @@ namespace DBOp.Tests
             Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 15), myRow["d"]);
             Assert.Equal(1.25, myRow["f"]);
             // Plain text on the same helper after a procedure.
-            Assert.True(myDb.ExecuteSql("DELETE FROM Job4"), myDb.strErrMessage);
+            Assert.True(myDb.ExecuteSql("DELETE FROM Kinds"), myDb.strErrMessage);
         }
 
         [Fact]
@@ -93,11 +93,11 @@ namespace DBOp.Tests
         public void RolledBackInsertLeavesNoRow()
         {
             IDBOP myDb = NewDb();
-            myDb.ExecuteSql("CREATE TABLE Job3Back (Id INT)");
+            myDb.ExecuteSql("CREATE TABLE RolledBack (Id INT)");
             myDb.OpenTran();
-            Assert.True(myDb.BindTran("INSERT INTO Job3Back VALUES (1)"));
+            Assert.True(myDb.BindTran("INSERT INTO RolledBack VALUES (1)"));
             myDb.RollBack();
-            Assert.Equal(0, myDb.GetZeroRowData("SELECT COUNT(*) FROM Job3Back"));
+            Assert.Equal(0, myDb.GetZeroRowData("SELECT COUNT(*) FROM RolledBack"));
         }
 
         [Fact]
