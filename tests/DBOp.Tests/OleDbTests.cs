@@ -4,7 +4,8 @@ using Xunit;
 
 namespace DBOp.Tests
 {
-    // Statements, transactions and procedures through DBOPOleDb and the OLE DB stand-in, on the SQL Server stand-in.
+    // Statements, transactions and procedures through DBOPOleDb and the OLE DB stand-in, on the
+    // SQL Server stand-in.
     [Collection("Server")]
     public class OleDbTests
     {
